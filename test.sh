@@ -15,5 +15,6 @@ dotnet build tests/Tests.csproj -c Release -nologo -v q -o "$run" -p:Plan="$serv
 cp -r "$(dotnet nuget locals global-packages -l | sed 's/^[^:]*: //')/xunit.runner.console/2.9.3/tools/net48" "$run/runner"
 id studio >/dev/null 2>&1 || useradd -m studio
 chown -R studio "$run" "$served/assets/downloads"
+cd "$run"
 runuser -u studio -- env HOME=/home/studio STUDIO_SERVED="$served" xvfb-run -a -s "-screen 0 1024x768x24" \
-  mono "$run/runner/xunit.console.exe" "$run/Tests.dll" "$@"
+  mono runner/xunit.console.exe Tests.dll "$@"

@@ -98,7 +98,7 @@ namespace CylaVik.Studio.Tests {
     /// <summary>Waits until a button of that text can be clicked, and clicks it.</summary>
     internal void Click(string text) { Press(form, text); }
 
-    /// <summary>Waits for a message box, answers it with the button of that text, returns its message.</summary>
+    /// <summary>Waits for a message box (Mono's MessageBoxForm), answers it with that button, returns its message.</summary>
     internal string Answer(string button) {
       Form box = null;
       Until(() => (box = Open(IsMessage)) != null);

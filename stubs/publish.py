@@ -61,10 +61,11 @@ full = os.path.join(downloads, "studio-full", name)
 package(full, [(setup, os.path.join(work, "installer", "Installer.exe")), ("studio-runtime.zip", runtime)])
 feed = record(full, version=args.version, name=name)
 if args.components:
-    plan = {"full": feed, "revision": args.revision, "probes": [record(os.path.join(tree, "runtime/engine.bin"), path="runtime/engine.bin")],
-            "app": [record(os.path.join(tree, f), path=f[len("resources/app/"):]) for f in files if f.startswith("resources/app/")]}
+    parts = {f: record(os.path.join(tree, f)) for f in files}
+    plan = {"full": feed, "revision": args.revision, "probes": [dict(parts["runtime/engine.bin"], path="runtime/engine.bin")],
+            "app": [dict(parts[f], path=f[len("resources/app/"):]) for f in files if f.startswith("resources/app/")]}
     for f in files:
-        shutil.copy(os.path.join(tree, f), os.path.join(downloads, "studio-parts", record(os.path.join(tree, f))["sha"] + ".bin"))
+        shutil.copy(os.path.join(tree, f), os.path.join(downloads, "studio-parts", parts[f]["sha"] + ".bin"))
     os.makedirs(os.path.join(work, "list"))
     with open(os.path.join(work, "list", "plan.json"), "w") as f:
         json.dump(plan, f)

@@ -74,7 +74,7 @@ namespace CylaVik.Studio {
       var token = pending.Token;
       string dir = null;
       Release release = null;
-      var progress = new Progress<string>(ac);
+      IProgress<string> progress = new Progress<string>(ShowProgress);
       try {
         using (var mutex = new Mutex(false, "Local\\CylaVik-VoiceStudio-Setup-v1")) {
           // Non-blocking attempt on a session-wide named mutex, so a second setup window fails at
@@ -116,7 +116,7 @@ namespace CylaVik.Studio {
               using (var source = await response.Content.ReadAsStreamAsync()) {
                 // Disposing the stream on cancellation unblocks a read that Prepare may be waiting
                 // on in its worker thread.
-                using (token.Register(source.Dispose)) await Task.Run(() => Distribution.Prepare(source, release, dir, ((IProgress<string>)progress).Report, token));
+                using (token.Register(source.Dispose)) await Task.Run(() => Distribution.Prepare(source, release, dir, progress.Report, token));
               }
             }
             token.ThrowIfCancellationRequested();
@@ -156,6 +156,6 @@ namespace CylaVik.Studio {
     /// Progress was created on the UI thread, so this runs there; reports are dropped once setup
     /// starts or the form is gone.
     /// </summary>
-    private void ac(string s) { if (!IsDisposed && pending != null && !installing) status.Text = s; }
+    private void ShowProgress(string s) { if (!IsDisposed && pending != null && !installing) status.Text = s; }
   }
 }

@@ -41,7 +41,7 @@ namespace CylaVik.Studio {
       // While a run is pending, this button cancels it instead of closing, and does nothing once
       // the setup stage has begun.
       cancel.Click += (s, e) => { if (pending == null) Close(); else if (!installing) pending.Cancel(); };
-      open.Click += (s, e) => { try { var install = Distribution.Installed(); if (install == null) throw new IOException("録音ラボが見つかりません。"); using (Distribution.Start(install)) ; Close(); } catch (Exception ex) { status.Text = ex.Message; RefreshButtons(false); } };
+      open.Click += (s, e) => { try { var installed = Distribution.Installed(); if (installed == null) throw new IOException("録音ラボが見つかりません。"); using (Distribution.Start(installed)) ; Close(); } catch (Exception ex) { status.Text = ex.Message; RefreshButtons(false); } };
       install.Click += async (s, e) => await Run();
       // Closing is refused while a run is pending, so the temp folder cleanup in Run's finally
       // always gets to run first.
@@ -56,13 +56,13 @@ namespace CylaVik.Studio {
     /// </summary>
     private void RefreshButtons(bool message) {
       try {
-        var install = Distribution.Installed();
-        open.Visible = !self; open.Enabled = install != null && pending == null;
-        this.install.Text = self || install != null ? "アップデート確認" : "インストール";
-        this.install.Visible = true;
+        var installed = Distribution.Installed();
+        open.Visible = !self; open.Enabled = installed != null && pending == null;
+        install.Text = self || installed != null ? "アップデート確認" : "インストール";
+        install.Visible = true;
         // In self mode, checking for updates requires an existing installation.
-        this.install.Enabled = pending == null && (!self || install != null);
-        if (message) status.Text = install == null ? "録音・制作アプリは未インストールです。" : "インストール済み： " + Distribution.InstalledVersion(install);
+        install.Enabled = pending == null && (!self || installed != null);
+        if (message) status.Text = installed == null ? "録音・制作アプリは未インストールです。" : "インストール済み： " + Distribution.InstalledVersion(installed);
       } catch { open.Enabled = install.Enabled = false; if (message) status.Text = "録音ラボの登録情報を確認できません。"; }
       cancel.Text = pending == null ? "閉じる" : "キャンセル"; cancel.Enabled = !installing;
     }

@@ -108,7 +108,7 @@ namespace CylaVik.Studio {
     // resources/app.
     Directory.Move(tree,previous); try{Directory.Move(next,tree);}catch{Directory.Move(previous,tree);throw;} return downloaded;
    } finally { if(Directory.Exists(next))Clean(next); }
-  }  internal static Stream DownloadPart(HttpClient client,Part f) { using(var response=client.GetAsync("https://downloads.example/assets/downloads/studio-parts/"+f.sha+".bin",HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) { response.EnsureSuccessStatusCode(); if(f.size<0||f.size>67108864) throw new InvalidDataException("差分のサイズが一致しません。"); var length=response.Content.Headers.ContentLength; if(length!=f.size)throw new InvalidDataException("差分のサイズが一致しません。"); var b=new MemoryStream((int)f.size); using(var body=response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) { var trailer=new byte[65536]; int r; while((r=body.Read(trailer,0,trailer.Length))>0){if(b.Length+r>f.size) throw new InvalidDataException();b.Write(trailer,0,r);} } b.Position=0;return b; } }
+  }  internal static Stream DownloadPart(HttpClient client,Part f) { using(var response=client.GetAsync(Release.Origin+"studio-parts/"+f.sha+".bin",HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) { response.EnsureSuccessStatusCode(); if(f.size<0||f.size>67108864) throw new InvalidDataException("差分のサイズが一致しません。"); var length=response.Content.Headers.ContentLength; if(length!=f.size)throw new InvalidDataException("差分のサイズが一致しません。"); var b=new MemoryStream((int)f.size); using(var body=response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) { var trailer=new byte[65536]; int r; while((r=body.Read(trailer,0,trailer.Length))>0){if(b.Length+r>f.size) throw new InvalidDataException();b.Write(trailer,0,r);} } b.Position=0;return b; } }
  }
  static class SmartSetup {
   /// <summary>
@@ -145,7 +145,7 @@ namespace CylaVik.Studio {
          var full=plan.full;
          // The advertised length must equal the list's size before unpacking starts on a
          // background thread.
-         using (var response=await client.GetAsync("https://downloads.example/assets/downloads/studio-full/"+full.name,HttpCompletionOption.ResponseHeadersRead)) { response.EnsureSuccessStatusCode(); long? advertised=response.Content.Headers.ContentLength; if(advertised!=full.size)throw new InvalidDataException(); using(var body=await response.Content.ReadAsStreamAsync()) { Action save=delegate{Distribution.Prepare(body,full,dir,status,CancellationToken.None);}; await Task.Run(save); } }
+         using (var response=await client.GetAsync(Release.Origin+"studio-full/"+full.name,HttpCompletionOption.ResponseHeadersRead)) { response.EnsureSuccessStatusCode(); long? advertised=response.Content.Headers.ContentLength; if(advertised!=full.size)throw new InvalidDataException(); using(var body=await response.Content.ReadAsStreamAsync()) { Action save=delegate{Distribution.Prepare(body,full,dir,status,CancellationToken.None);}; await Task.Run(save); } }
          // The setup file name is built from the list's version; a non-zero exit code fails the
          // install.
          guard(); label.Text="完全版をインストール中…"; string setup=Path.Combine(dir,"CylaVik-Voice-Studio-Setup-"+full.version+".exe"); using(var p=Distribution.Start(setup)) { Action waitSetup=delegate{p.WaitForExit();}; await Task.Run(waitSetup); if(p.ExitCode!=0)throw new IOException("完全版のインストールに失敗しました。"); }

@@ -108,7 +108,8 @@ namespace CylaVik.Studio {
     // resources/app.
     Directory.Move(tree,previous); try{Directory.Move(next,tree);}catch{Directory.Move(previous,tree);throw;} return downloaded;
    } finally { if(Directory.Exists(next))Clean(next); }
-  }  internal static Stream DownloadPart(HttpClient client,Part f) { using(var response=client.GetAsync(Release.Origin+"studio-parts/"+f.sha+".bin",HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) { response.EnsureSuccessStatusCode(); if(f.size<0||f.size>67108864) throw new InvalidDataException("差分のサイズが一致しません。"); var length=response.Content.Headers.ContentLength; if(length!=f.size)throw new InvalidDataException("差分のサイズが一致しません。"); var b=new MemoryStream((int)f.size); using(var body=response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) { var trailer=new byte[65536]; int r; while((r=body.Read(trailer,0,trailer.Length))>0){if(b.Length+r>f.size) throw new InvalidDataException();b.Write(trailer,0,r);} } b.Position=0;return b; } }
+  }
+  internal static Stream DownloadPart(HttpClient client,Part f) { using(var response=client.GetAsync(Release.Origin+"studio-parts/"+f.sha+".bin",HttpCompletionOption.ResponseHeadersRead).GetAwaiter().GetResult()) { response.EnsureSuccessStatusCode(); if(f.size<0||f.size>67108864) throw new InvalidDataException("差分のサイズが一致しません。"); var length=response.Content.Headers.ContentLength; if(length!=f.size)throw new InvalidDataException("差分のサイズが一致しません。"); var b=new MemoryStream((int)f.size); using(var body=response.Content.ReadAsStreamAsync().GetAwaiter().GetResult()) { var chunk=new byte[65536]; int r; while((r=body.Read(chunk,0,chunk.Length))>0){if(b.Length+r>f.size) throw new InvalidDataException();b.Write(chunk,0,r);} } b.Position=0;return b; } }
  }
  static class SmartSetup {
   /// <summary>

@@ -92,7 +92,7 @@ namespace CylaVik.Studio {
     status("変更分を取得中："+f.path); using(var body=fetch(f))using(var o=new FileStream(dest,FileMode.CreateNew)) {
      var b=new byte[65536];long left=f.size;int r;
      // At most f.size bytes are read; for size 100000 the loop writes 65536 then 34464 bytes.
-     while(left>0&&(r=body.Read(b,0,(int)Math.Min((long)b.Length,left)))>0){o.Write(b,0,r);left-=r;}
+     while(left>0&&(r=body.Read(b,0,(int)Math.Min(b.Length,left)))>0){o.Write(b,0,r);left-=r;}
      // A short body leaves left above zero, and any extra byte after size is reached fails the
      // part.
      if(left!=0||body.ReadByte()!=-1) throw new InvalidDataException("差分のサイズが一致しません。");
@@ -121,7 +121,7 @@ namespace CylaVik.Studio {
    using (var mutex=new Mutex(false,@"Local\CylaVik-Studio-Components-v1")) { using (var window=new Form{Text="録音ラボのセットアップ",ClientSize=new Size(475,78),StartPosition=FormStartPosition.CenterScreen,ControlBox=false}) using(var label=new Label{Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleCenter,Text="インストール状態を確認しています…"}) {
     // An abandoned mutex still grants ownership, so a crashed earlier run does not block updates.
     bool owned;try{owned=mutex.WaitOne(0);}catch(AbandonedMutexException){owned=true;} if(!owned){MessageBox.Show("別の録音ラボ更新が進行中です。");return 1;}window.Controls.Add(label);
-    EventHandler installOnShown=async (s,e) => {
+    window.Shown+=async (s,e) => {
      try {
       // Progress is built on the UI thread, so reports from background tasks update the label
       // there.
@@ -133,10 +133,10 @@ namespace CylaVik.Studio {
       // Recover runs before anything reads the tree, and a newer installed version is never
       // downgraded.
       if(host!=null) { ComponentInstall.Recover(host); if(Distribution.InstalledVersion(exe)>new Version(plan.full.version)) throw new IOException("新しいバージョンがインストール済みです。"); }
-      string need=await Task.Run(()=>ComponentInstall.NeedFull(host,plan)); bool fullMode=need!=null; Func<long> preparePatch=null;
+      string need=await Task.Run(()=>ComponentInstall.NeedFull(host,plan)); bool fullMode=need!=null;
       // Redirects and cookies are off, so each request reaches only the URL it names.
       using (var handler=new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false}) using(var client=new HttpClient(handler){Timeout=TimeSpan.FromHours(2)}) {
-       if(!fullMode){preparePatch=delegate{return ComponentInstall.Apply(host,plan,p=>ComponentInstall.DownloadPart(client,p),status,guard);}; await Task.Run(preparePatch);}
+       if(!fullMode) await Task.Run(()=>ComponentInstall.Apply(host,plan,p=>ComponentInstall.DownloadPart(client,p),status,guard));
        else { if(MessageBox.Show(window,need+"。完全版（約"+(plan.full.size/1e9).ToString("0.00")+" GB）を取得しますか？\n登録音声と設定は残ります。",window.Text,MessageBoxButtons.OKCancel,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.OK) return;
         // Needs 20000000000 bytes free on the temporary folder's drive before anything is
         // downloaded.
@@ -146,10 +146,10 @@ namespace CylaVik.Studio {
          var full=plan.full;
          // The advertised length must equal the list's size before unpacking starts on a
          // background thread.
-         using (var response=await client.GetAsync(Release.Origin+"studio-full/"+full.name,HttpCompletionOption.ResponseHeadersRead)) { response.EnsureSuccessStatusCode(); long? advertised=response.Content.Headers.ContentLength; if(advertised!=full.size)throw new InvalidDataException(); using(var body=await response.Content.ReadAsStreamAsync()) { Action save=delegate{Distribution.Prepare(body,full,dir,status,CancellationToken.None);}; await Task.Run(save); } }
+         using (var response=await client.GetAsync(Release.Origin+"studio-full/"+full.name,HttpCompletionOption.ResponseHeadersRead)) { response.EnsureSuccessStatusCode(); long? advertised=response.Content.Headers.ContentLength; if(advertised!=full.size)throw new InvalidDataException(); using(var body=await response.Content.ReadAsStreamAsync()) { await Task.Run(()=>Distribution.Prepare(body,full,dir,status,CancellationToken.None)); } }
          // The setup file name is built from the list's version; a non-zero exit code fails the
          // install.
-         guard(); label.Text="完全版をインストール中…"; string setup=Path.Combine(dir,"CylaVik-Voice-Studio-Setup-"+full.version+".exe"); using(var p=Distribution.Start(setup)) { Action waitSetup=delegate{p.WaitForExit();}; await Task.Run(waitSetup); if(p.ExitCode!=0)throw new IOException("完全版のインストールに失敗しました。"); }
+         guard(); label.Text="完全版をインストール中…"; string setup=Path.Combine(dir,"CylaVik-Voice-Studio-Setup-"+full.version+".exe"); using(var p=Distribution.Start(setup)) { await Task.Run(()=>p.WaitForExit()); if(p.ExitCode!=0)throw new IOException("完全版のインストールに失敗しました。"); }
         } finally { foreach(var name in new[]{plan.full.name,"studio-runtime.zip","CylaVik-Voice-Studio-Setup-"+plan.full.version+".exe"}) File.Delete(Path.Combine(dir,name)); Directory.Delete(dir,false); }
        }
       }
@@ -158,7 +158,7 @@ namespace CylaVik.Studio {
       string installed=Distribution.Installed(); if(installed==null||Distribution.InstalledVersion(installed)!=new Version(plan.full.version)) throw new IOException("更新後のバージョンを確認できませんでした。"); result=0;
      } catch(Exception ex) { MessageBox.Show(window,ex.Message,window.Text,MessageBoxButtons.OK,MessageBoxIcon.Warning); }
      finally{window.Close();}
-    };window.Shown+=installOnShown; try{Application.Run(window);}finally{mutex.ReleaseMutex();} } }
+    }; try{Application.Run(window);}finally{mutex.ReleaseMutex();} } }
    return result;  }
  }
 }

@@ -41,7 +41,7 @@ namespace CylaVik.Studio {
       // While a run is pending, this button cancels it instead of closing, and does nothing once
       // the setup stage has begun.
       cancel.Click += (s, e) => { if (pending == null) Close(); else if (!installing) pending.Cancel(); };
-      open.Click += (s, e) => { try { var installed = Distribution.Installed(); if (installed == null) throw new IOException("録音ラボが見つかりません。"); using (Distribution.Start(installed)) ; Close(); } catch (Exception ex) { status.Text = ex.Message; RefreshButtons(false); } };
+      open.Click += (s, e) => { try { var installed = Distribution.Installed(); if (installed == null) throw new IOException("録音ラボが見つかりません。"); using (Distribution.Start(installed)) { } Close(); } catch (Exception ex) { status.Text = ex.Message; RefreshButtons(false); } };
       install.Click += async (s, e) => await Run();
       // Closing is refused while a run is pending, so the temp folder cleanup in Run's finally
       // always gets to run first.
@@ -126,17 +126,15 @@ namespace CylaVik.Studio {
             // From here on, Cancel and window closing no longer abort the run.
             installing = true; RefreshButtons(false); status.Text = "セットアップ中…";
             if (self && !await Task.Run(handoff)) throw new IOException("録音ラボを終了できなかったため、更新を中止しました。");
-            Action wait = null;
             using (var proc = Distribution.Start(Path.Combine(dir, "CylaVik-Voice-Studio-Setup-" + release.version + ".exe")))
-              { wait = proc.WaitForExit;
-                await Task.Run(wait); if (proc.ExitCode != 0) throw new IOException("セットアップが完了しませんでした。"); }
+              { await Task.Run(() => proc.WaitForExit()); if (proc.ExitCode != 0) throw new IOException("セットアップが完了しませんでした。"); }
             installed = Distribution.Installed();
             // Only an exact match with the release version counts as success.
             if (installed == null || Distribution.InstalledVersion(installed) != new Version(release.version)) throw new IOException("インストールの完了を確認できませんでした。");
             status.Text = "録音ラボ " + release.version + " をインストールしました。";
             // Close is posted rather than called, so it runs after the finally block clears
             // pending; otherwise FormClosing would refuse it.
-            if (self) { using (Distribution.Start(installed)) ; BeginInvoke(new Action(Close)); }
+            if (self) { using (Distribution.Start(installed)) { } BeginInvoke(new Action(Close)); }
           }
         } finally { mutex.ReleaseMutex(); }
         }

@@ -118,7 +118,7 @@ namespace CylaVik.Studio
             // The walk stops once the path is shorter than root minus its separator. The programs
             // folder itself is therefore the last one checked, and its parents are not.
             for (var path = file; path.Length >= root.Length - 1; path = Path.GetDirectoryName(path))
-                if (((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)) return null;
+                if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0) return null;
             return file;
         }
 
@@ -134,8 +134,7 @@ namespace CylaVik.Studio
             // The version comes from resources\app\package.json beside the executable, read
             // through the same Release shape.
             string path = Path.Combine(Path.GetDirectoryName(exe), "resources", "app", "package.json");
-            var serializer = new JavaScriptSerializer();
-            var current = serializer.Deserialize<Release>(File.ReadAllText(path));
+            var current = new JavaScriptSerializer().Deserialize<Release>(File.ReadAllText(path));
             return new Version(current.version);
         }
 
